@@ -114,6 +114,13 @@ namespace BelriNor.Tests
             return f;
         }
 
+        // Texto del último globo de la bandeja (aviso de Windows)
+        public static string Globo()
+        {
+            Form f = Dialogo("BalloonWindow");
+            return f == null ? null : Run(() => (string)f.GetType().GetField("text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
+        }
+
         // Texto del MessageBox abierto; lo contesta con la respuesta dada
         public static string Mensaje(DialogResult respuesta)
         {

@@ -85,9 +85,9 @@ namespace BelriNor.Tests
                 Assert.True(Hilo.Until(() => l.Get<System.Collections.ICollection>("events").Count == 4));
                 var vistas = ((System.Collections.IEnumerable)l.Call("EventsNow")).Cast<object>().ToList();
                 Func<object, string, object> f = (o, n) => o.GetType().GetField(n).GetValue(o);
-                double[] left = vistas.Select(v => (double)f(v, "left")).ToArray();
-                Assert.Equal(left.OrderBy(x => x), left);
-                Assert.All(left, x => Assert.InRange(x, 0, 86400));
+                var orden = vistas.Select(v => Tuple.Create((int)f(v, "st") > 0 ? 0 : 1, (double)f(v, "left"))).ToList();
+                Assert.Equal(orden.OrderBy(k => k.Item1).ThenBy(k => k.Item2), orden);    // abiertos primero, luego el más cercano
+                Assert.All(orden, k => Assert.InRange(k.Item2, 0, 86400));
                 // un evento con la entrada abierta (empezó hace 60 s de 300) sube arriba
                 var ev = l.Get<System.Collections.IList>("events")[0];             // Blood Castle: cada 2 h, 300 s abierto
                 ev.GetType().GetField("left0").SetValue(ev, (double)(7200 - 60));
