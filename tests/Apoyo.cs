@@ -201,6 +201,9 @@ namespace BelriNor.Tests
             });
         }
 
+        // Las zonas clicables tras pintar (copia)
+        public List<Zone> Zonas() { return Hilo.Run(() => { F.Refresh(); return new List<Zone>(Get<List<Zone>>("zones")); }); }
+
         // Rectángulo de la zona cuyo texto de ayuda es tip
         public System.Drawing.Rectangle Zona(string tip)
         {

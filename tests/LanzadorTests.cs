@@ -29,8 +29,7 @@ namespace BelriNor.Tests
                 Assert.True(Hilo.Until(() => l.Get<Image>("bg") != null && l.Get<List<News>>("news").Count == 4));
                 Assert.Equal("El cliente está al día.", l.Estado);
                 l.Set("notesShow", null);
-                Hilo.Run(() => l.F.Refresh());
-                var zonas = l.Get<List<Zone>>("zones");
+                var zonas = l.Zonas();
                 Assert.Contains(zonas, z => z.r == new Rectangle(698, 456, 230, 84));         // JUGAR
                 Assert.Contains(zonas, z => z.tip == "Opciones del juego");
                 l.Click(928, 36);                                                              // cerrar

@@ -48,8 +48,7 @@ namespace BelriNor.Tests
             {
                 l.Set("notesShow", null);
                 Assert.Null(l.Get<LicenseInfo>("lic"));
-                Hilo.Run(() => l.F.Refresh());
-                var zonas = l.Get<List<Zone>>("zones");
+                var zonas = l.Zonas();
                 Assert.DoesNotContain(zonas, z => z.r == new Rectangle(834, 20, 32, 32));   // sin campana
                 Assert.False(l.Get<bool>("HasServerPanel") || l.Get<bool>("HasFollow") || l.Get<bool>("HasAcc") || l.Get<bool>("HasVotes"));
                 Assert.False(File.Exists(sitio.Archivo("estadisticas.log")));
@@ -260,8 +259,7 @@ namespace BelriNor.Tests
             {
                 Assert.True(Hilo.Until(() => l.Get<System.Collections.ICollection>("events").Count == 4));
                 l.Set("sideTab", "ev");
-                Hilo.Run(() => l.F.Refresh());
-                Rectangle b = l.Get<List<Zone>>("zones").First(z => z.r.Width == 20 && z.r.Height == 18 && z.r.X > 640).r;
+                Rectangle b = l.Zonas().First(z => z.r.Width == 20 && z.r.Height == 18 && z.r.X > 640).r;
                 l.Click(b.X + 5, b.Y + 5);
                 string id = l.Get<Prefs>("prefs").bells.Single();
                 Assert.StartsWith("Te avisaré 5 minutos antes de ", l.Get<string>("toastText"));
