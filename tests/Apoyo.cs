@@ -98,8 +98,15 @@ namespace BelriNor.Tests
             host = c;
         }
 
-        public static T Run<T>(Func<T> f) { return (T)host.Invoke(f); }
-        public static void Run(Action a) { host.Invoke(a); }
+        // Un diálogo modal que nadie contesta no cuelga las pruebas: falla al minuto
+        public static T Run<T>(Func<T> f)
+        {
+            if (!host.InvokeRequired) return f();
+            IAsyncResult ar = host.BeginInvoke(f);
+            if (!ar.AsyncWaitHandle.WaitOne(60000)) throw new TimeoutException("la interfaz no contesta (¿un diálogo abierto?)");
+            return (T)host.EndInvoke(ar);
+        }
+        public static void Run(Action a) { Run<object>(() => { a(); return null; }); }
         // Para lo que abre un diálogo modal: no se espera
         public static void Post(Action a) { host.BeginInvoke(a); }
 
