@@ -35,6 +35,7 @@ namespace BelriNor.Tests
             File.Copy(Juego, Path.Combine(Dir, "site", "descargas", "dxwebsetup.exe"));
             Ejecutar("bash", Path.Combine(Repo, "stubs", "cert.sh") + " " + Path.Combine(Dir, "cert"));
             procs.Add(Lanzar("licencia.py --port 18490"));
+            procs.Add(Lanzar("proteccion.py --port 18500 --licencias http://localhost:18490/licencia"));
             procs.Add(Lanzar("web.py --site " + Path.Combine(Dir, "site") + " --port 18480 --tls-port 18443 --cert "
                 + Path.Combine(Dir, "cert", "localhost.pem") + " --key " + Path.Combine(Dir, "cert", "localhost.key")));
             Esperar(() => { try { using (var w = Util.Web()) w.DownloadString(Web + "launcher.json"); return true; } catch { return false; } }, 15000);
@@ -114,10 +115,10 @@ namespace BelriNor.Tests
         public static bool Until(Func<bool> cond, int ms = 20000) { return Sitio.Esperar(() => Run(cond), ms); }
 
         // El diálogo modal abierto de ese tipo (o null)
-        public static Form Dialogo(string tipo)
+        public static Form Dialogo(string tipo, int ms = 10000)
         {
             Form f = null;
-            Until(() => (f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.GetType().Name == tipo && x.Visible)) != null, 10000);
+            Until(() => (f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.GetType().Name == tipo && x.Visible)) != null, ms);
             return f;
         }
 
@@ -129,9 +130,9 @@ namespace BelriNor.Tests
         }
 
         // Texto del MessageBox abierto; lo contesta con la respuesta dada
-        public static string Mensaje(DialogResult respuesta)
+        public static string Mensaje(DialogResult respuesta, int ms = 10000)
         {
-            Form f = Dialogo("MessageBoxForm");
+            Form f = Dialogo("MessageBoxForm", ms);
             if (f == null) return null;
             return Run(() =>
             {
