@@ -19,7 +19,10 @@ python3 "$here/stubs/licencia.py" & p1=$!
 python3 "$here/stubs/proteccion.py" & p2=$!
 python3 "$here/stubs/web.py" --site "$w/site" --cert "$w/cert/localhost.pem" --key "$w/cert/localhost.key" & p3=$!
 trap 'kill $p1 $p2 $p3 2>/dev/null' EXIT
-sleep 1
+for i in $(seq 100); do   # la web hace el manifiesto al arrancar
+  python3 -c "import urllib.request as u; u.urlopen('http://localhost:8480/launcher.json')" 2>/dev/null && break
+  sleep 0.3
+done
 mkdir -p "$w/cliente"
 cp "$w/app/BelriNor.exe" "$w/app/BelriNor.exe.config" "$w/cliente/"
 cd "$w/cliente"
