@@ -10,10 +10,10 @@ mkdir -p "$d" "$ca"
 if [ ! -f "$ca/ca.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=BelriNor CA local de pruebas" \
     -keyout "$ca/ca.key" -out "$ca/ca.pem" >/dev/null 2>&1
-  cert-sync --quiet --user "$ca/ca.pem" >/dev/null
 fi
+cert-sync --quiet --user "$ca/ca.pem" >/dev/null
 cd "$d"
-if [ ! -f localhost.pem ]; then
+if ! openssl verify -CAfile "$ca/ca.pem" localhost.pem >/dev/null 2>&1; then
   openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout localhost.key -out localhost.csr >/dev/null 2>&1
   printf 'subjectAltName=DNS:localhost\nbasicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\n' > ext.cnf
   openssl x509 -req -in localhost.csr -CA "$ca/ca.pem" -CAkey "$ca/ca.key" -CAcreateserial -days 825 \
