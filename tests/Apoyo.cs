@@ -220,7 +220,7 @@ namespace BelriNor.Tests
 
         public void Dispose()
         {
-            try { Hilo.Run(() => { foreach (Instance i in Get<List<Instance>>("instances")) try { i.p.Kill(); } catch { } F.Close(); F.Dispose(); }); } catch { }
+            try { Hilo.Run(() => { foreach (Instance i in Get<List<Instance>>("instances")) try { i.p.Kill(); i.p.WaitForExit(5000); } catch { } F.Close(); F.Dispose(); }); } catch { }
             try { Directory.Delete(Root, true); } catch { }
         }
     }

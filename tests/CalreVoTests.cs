@@ -28,6 +28,14 @@ namespace BelriNor.Tests
             return l;
         }
 
+        // Un programa vetado en marcha: una copia de sleep llamada "trampa"
+        private static Process Trampa()
+        {
+            string f = Path.Combine(Path.GetTempPath(), "belrinor-trampa", "trampa");
+            if (!File.Exists(f)) { Directory.CreateDirectory(Path.GetDirectoryName(f)); File.Copy("/bin/sleep", f); Sitio.Ejecutar("chmod", "+x " + f); }
+            return Process.Start(new ProcessStartInfo(f, "120") { UseShellExecute = false });
+        }
+
         // Con la sesión aceptada, JUGAR pasa por el splash y arranca el juego
         private static Instance Jugar(Lanzador l)
         {
@@ -82,11 +90,15 @@ namespace BelriNor.Tests
                 Assert.NotNull(aviso);
                 Assert.Contains("hb", g.Ops());
                 Assert.Equal("Aviso de BelriNor MU", l.Hilo(() => aviso.Controls.OfType<Label>().Last().Text));
-                l.Cfg.guardBlock.Add("python3*");                                         // el sustituto de la web es python3
-                l.Set("nextGuard", DateTime.MinValue);
-                l.Call("GuardTick");
-                Assert.StartsWith("CalreVo ha cerrado el juego porque se abrió un programa no permitido:\n\npython3", Hilo.Mensaje(DialogResult.OK));
-                Assert.True(juego.p.WaitForExit(5000));
+                using (Process t = Trampa())
+                {
+                    l.Cfg.guardBlock.Add("trampa.exe");
+                    l.Set("nextGuard", DateTime.MinValue);
+                    l.Call("GuardTick");
+                    Assert.StartsWith("CalreVo ha cerrado el juego porque se abrió un programa no permitido:\n\ntrampa.exe", Hilo.Mensaje(DialogResult.OK));
+                    Assert.True(juego.p.WaitForExit(5000));
+                    t.Kill();
+                }
             }
         }
 
@@ -112,10 +124,14 @@ namespace BelriNor.Tests
             using (var g = new ServidorGuardia())
             using (var l = ConGuardia(g.Puerto, g.Pub, true))
             {
-                l.Cfg.guardBlock.Add("python3*");
-                l.ClickModal(800, 498);
-                Assert.StartsWith("CalreVo ha encontrado un programa no permitido abierto:\n\npython3", Hilo.Mensaje(DialogResult.OK, 20000));
-                Assert.Empty(l.Get<List<Instance>>("instances"));
+                using (Process t = Trampa())
+                {
+                    l.Cfg.guardBlock.Add("tramp*");
+                    l.ClickModal(800, 498);
+                    Assert.StartsWith("CalreVo ha encontrado un programa no permitido abierto:\n\ntrampa.exe", Hilo.Mensaje(DialogResult.OK, 20000));
+                    Assert.Empty(l.Get<List<Instance>>("instances"));
+                    t.Kill();
+                }
             }
         }
 
@@ -243,8 +259,9 @@ namespace BelriNor.Tests
         public void ProcesosSospechososEncuentraLosVetados()
         {
             Process yo = Process.GetCurrentProcess();
-            List<string> hits = Procesos.Sospechosos(new[] { "python3*", yo.ProcessName + ".exe", "nadie.exe" }, null);
-            Assert.Contains(hits, h => h.StartsWith("python3"));
+            List<string> hits;
+            using (Process t = Trampa()) { hits = Procesos.Sospechosos(new[] { "TRAMPA.exe", yo.ProcessName + ".exe", "nadie.exe" }, null); t.Kill(); }
+            Assert.Contains("trampa.exe", hits);
             if (Process.GetProcessesByName(yo.ProcessName).Length == 1) Assert.DoesNotContain(yo.ProcessName + ".exe", hits);   // el propio no cuenta
             Assert.DoesNotContain("nadie.exe", hits);
         }
