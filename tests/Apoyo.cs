@@ -22,6 +22,7 @@ namespace BelriNor.Tests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "belrinor-pruebas-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         public string Juego { get { return Path.Combine(Dir, "juego", "Main.exe"); } }
         public string Puerta { get { return Path.Combine(Dir, "juego", "Puerta.exe"); } }
+        public string Firmado { get { return Path.Combine(Dir, "juego", "Firmado.exe"); } }
         private readonly List<Process> procs = new List<Process>();
 
         public Sitio()
@@ -34,6 +35,7 @@ namespace BelriNor.Tests
             Directory.CreateDirectory(Path.Combine(Dir, "site", "descargas"));
             File.Copy(Juego, Path.Combine(Dir, "site", "descargas", "dxwebsetup.exe"));
             Ejecutar("bash", Path.Combine(Repo, "stubs", "cert.sh") + " " + Path.Combine(Dir, "cert"));
+            Ejecutar("bash", Path.Combine(Repo, "tests", "firma-microsoft.sh") + " " + Juego + " " + Firmado);
             procs.Add(Lanzar("licencia.py --port 18490"));
             procs.Add(Lanzar("proteccion.py --port 18500 --licencias http://localhost:18490/licencia"));
             procs.Add(Lanzar("web.py --site " + Path.Combine(Dir, "site") + " --port 18480 --tls-port 18443 --cert "

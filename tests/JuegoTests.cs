@@ -114,6 +114,16 @@ namespace BelriNor.Tests
                 Assert.StartsWith("Falta DirectX 9.0c, necesario para el juego.", Hilo.Mensaje(DialogResult.Yes));
                 Assert.Equal("El instalador descargado no está firmado por Microsoft. Por seguridad no se ejecuta.", Hilo.Mensaje(DialogResult.OK));
                 Assert.Empty(Directory.GetFiles(Path.Combine(Path.GetTempPath(), "BelriNor"), "instalador-*"));
+
+                // Firmado como "Microsoft Corporation" (CA de pruebas) y cambiado después de firmarlo: tampoco se ejecuta
+                Assert.True(Authenticode.IsMicrosoft(sitio.Firmado));
+                byte[] b = File.ReadAllBytes(sitio.Firmado);
+                b[0x200] ^= 0xff;
+                File.WriteAllBytes(sitio.Archivo("descargas/dxwebsetup.exe"), b);
+                Assert.True(Hilo.Until(() => l.Get<string>("reqBusy") == null && l.Get<List<Requirement>>("missing").Count == 1));
+                l.ClickModal(80, 420);
+                Assert.StartsWith("Falta DirectX 9.0c, necesario para el juego.", Hilo.Mensaje(DialogResult.Yes));
+                Assert.Equal("El instalador descargado no está firmado por Microsoft. Por seguridad no se ejecuta.", Hilo.Mensaje(DialogResult.OK));
             }
         }
 

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web.Script.Serialization;
@@ -219,12 +221,29 @@ namespace BelriNor
 
     public static class Authenticode
     {
-        // Firmado por Microsoft Corporation y con cadena válida
+        // Firmado por Microsoft Corporation, con cadena válida y sin cambios desde la firma
         public static bool IsMicrosoft(string path)
         {
             try
             {
-                X509Certificate2 c = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+                byte[] f = File.ReadAllBytes(path);
+                int opt = BitConverter.ToInt32(f, 0x3c) + 24;                                 // cabecera opcional del PE
+                int dir = opt + (BitConverter.ToUInt16(f, opt) == 0x20b ? 144 : 128);         // entrada de la tabla de certificados
+                int at = BitConverter.ToInt32(f, dir), len = BitConverter.ToInt32(f, dir + 4);
+                SignedCms cms = new SignedCms();
+                cms.Decode(f.Skip(at + 8).Take(len - 8).ToArray());                           // PKCS#7 tras WIN_CERTIFICATE
+                cms.CheckSignature(true);
+                using (HashAlgorithm h = HashAlgorithm.Create(cms.SignerInfos[0].DigestAlgorithm.FriendlyName))
+                {
+                    // Resumen Authenticode: todo el archivo salvo la suma de comprobación, la entrada y la tabla
+                    h.TransformBlock(f, 0, opt + 64, null, 0);
+                    h.TransformBlock(f, opt + 68, dir - opt - 68, null, 0);
+                    h.TransformBlock(f, dir + 8, at - dir - 8, null, 0);
+                    h.TransformFinalBlock(f, at + len, f.Length - at - len);
+                    byte[] d = cms.ContentInfo.Content;                                         // el resumen firmado va al final
+                    if (!d.Skip(d.Length - h.Hash.Length).SequenceEqual(h.Hash)) return false;
+                }
+                X509Certificate2 c = cms.SignerInfos[0].Certificate;
                 if (c.GetNameInfo(X509NameType.SimpleName, false) != "Microsoft Corporation") return false;
                 using (X509Chain ch = new X509Chain()) return ch.Build(c);
             }
