@@ -20,11 +20,11 @@ namespace BelriNor
         /* -------- character & intro -------- */
         void PaintCharacter(Graphics g)
         {
-            Bitmap base_ = CharCache();
-            if (base_ == null) return;
-            int x = (int)(595.2f * S) - base_.Width / 2 + (int)Math.Round(px * 2f * S);
-            int y = ClientSize.Height - base_.Height + (int)Math.Round(py * 1.5f * S) + (int)(8 * S);
-            g.DrawImageUnscaled(base_, x, y);
+            Bitmap bmp = CharCache();
+            if (bmp == null) return;
+            int x = (int)(595.2f * S) - bmp.Width / 2 + (int)Math.Round(px * 2f * S);
+            int y = ClientSize.Height - bmp.Height + (int)Math.Round(py * 1.5f * S) + (int)(8 * S);
+            g.DrawImageUnscaled(bmp, x, y);
         }
 
         void PaintIntro(Graphics g)
@@ -69,11 +69,11 @@ namespace BelriNor
             List<string> pats = new List<string>(cfg.protect ?? new List<string>());
             if (guard) { pats.Add(cfg.exe ?? "Main.exe"); pats.Add("*.dll"); }
             List<Regex> rs = new List<Regex>();
-            foreach (string miPat in pats)
+            foreach (string pat in pats)
             {
-                if (string.IsNullOrEmpty(miPat)) continue;
-                string miR = "^" + Regex.Escape(miPat.Trim().Replace('\\', '/')).Replace("\\*", ".*") + "$";
-                rs.Add(new Regex(miR, RegexOptions.IgnoreCase));
+                if (string.IsNullOrEmpty(pat)) continue;
+                string re = "^" + Regex.Escape(pat.Trim().Replace('\\', '/')).Replace("\\*", ".*") + "$";
+                rs.Add(new Regex(re, RegexOptions.IgnoreCase));
             }
             return rs;
         }
@@ -100,7 +100,7 @@ namespace BelriNor
             List<Regex> pats = GuardPatterns(true);
             CloseSplash();
             splash = new GuardSplash(cfg.name, accent, Guard.PcId());
-            splash.Red = Guard2On;
+            splash.Red = GuardOn;
             splash.Show();
             WindowState = FormWindowState.Minimized;
             SetState(St.Busy, "CalreVo: comprobando…", "Protección del cliente");
@@ -131,8 +131,7 @@ namespace BelriNor
                 string g2err = Guard2Start(man, out esp);
                 if (g2err != null)
                 {
-                    Action mf = new Action(() => GuardFallo("Sesión no válida", "Sesión no válida", g2err));
-                    Ui(mf);
+                    Ui(() => GuardFallo("Sesión no válida", "Sesión no válida", g2err));
                     return;
                 }
                 Ui(() => { if (splash != null) splash.Step(2); });
@@ -149,8 +148,7 @@ namespace BelriNor
                 }
                 if (esp > 0)
                 {
-                    Action mw = new Action(() => SetState(St.Busy, "CalreVo: abriendo el servidor…", "Preparando la conexión"));
-                    Ui(mw);
+                    Ui(() => SetState(St.Busy, "CalreVo: abriendo el servidor…", "Preparando la conexión"));
                     Thread.Sleep(esp * 1000);
                 }
                 Ui(() => { if (splash != null) splash.Step(3); });
@@ -314,7 +312,6 @@ namespace BelriNor
         // Vigilancia y comprobación de archivos la sigue haciendo el launcher; esto hace
         // que el acceso dependa del servidor de protección, que puede rechazar la sesión
         // o expulsarla mientras se juega.
-        bool Guard2On { get { return GuardOn; } }
 
         // Pide la sesión al servidor de protección y arranca los latidos.
         // → null si se puede jugar (esperar = segundos de cola antes de lanzar)
@@ -468,7 +465,7 @@ namespace BelriNor
         /* ======================== CALREVO NATIVO ESCUDO ======================== */
         void Guard2Nativo(string pub)
         {
-            if (g2Nativo || !Guard2On) return;
+            if (g2Nativo || !GuardOn) return;
             try
             {
                 string dll = Path.Combine(Application.StartupPath, "calrevo-nativo.dll");

@@ -35,8 +35,8 @@ namespace BelriNor
             }
             if (prefs.motion)
             {
-                tx = -(lp.X / 960f - 0.5f) * 22f;
-                ty = -(lp.Y / 580f - 0.5f) * 14f;
+                tx = -(lp.X / (float)W - 0.5f) * 22f;
+                ty = -(lp.Y / (float)H - 0.5f) * 14f;
             }
         }
         protected override void OnMouseLeave(EventArgs e)
@@ -78,7 +78,7 @@ namespace BelriNor
         // ============================================================
         //  TICK PERIÓDICO
         // ============================================================
-        private void InitPhase2()
+        private void InitTick()
         {
             accounts = Store.LoadAccounts(dataDir);
             prefs = Store.LoadPrefs(dataDir);
@@ -227,7 +227,7 @@ namespace BelriNor
 
         private static void AddDep(string exe)
         {
-            using (RegistryKey k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers"))
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers"))
             {
                 string cur = (k.GetValue(exe) as string ?? "").Trim();
                 if (cur.IndexOf("DisableNXShowUI", StringComparison.OrdinalIgnoreCase) >= 0) return;
@@ -529,12 +529,12 @@ namespace BelriNor
                             wc.Headers[HttpRequestHeader.ContentType] = "application/json";
                             resp = wc.UploadString(api + "login", body);
                         }
-                        var root2 = Util.Json().DeserializeObject(resp) as Dictionary<string, object>;
-                        object[] chars = root2 != null && root2.ContainsKey("characters") ? root2["characters"] as object[] : null;
+                        var data = Util.Json().DeserializeObject(resp) as Dictionary<string, object>;
+                        object[] charList = data != null && data.ContainsKey("characters") ? data["characters"] as object[] : null;
                         var lv = new Dictionary<string, int[]>();
                         string best = ""; int bestScore = -1;
-                        if (chars != null)
-                            foreach (object o in chars)
+                        if (charList != null)
+                            foreach (object o in charList)
                             {
                                 var d = o as Dictionary<string, object>;
                                 if (d == null) continue;

@@ -9,7 +9,7 @@ namespace BelriNor
     public partial class LauncherForm : Form
     {
         // ---------------------------------------------------------------
-        // RAIL COMPACTO (solo v2.3): las URLs sociales y los enlaces extra
+        // RAIL COMPACTO: las URLs sociales y los enlaces extra
         // pasan a una columna de iconos en el borde izquierdo, con catálogo
         // de marca (Icons.cs) y tooltip flotante.
         // ---------------------------------------------------------------
@@ -88,8 +88,8 @@ namespace BelriNor
                 }
                 if (it.social != null)
                 {
-                    Bitmap g2 = Tinted(it.social);
-                    if (g2 != null) g.DrawImage(g2, new Rectangle(d.X + 10, d.Y + 10, 20, 20));
+                    Bitmap icon = Tinted(it.social);
+                    if (icon != null) g.DrawImage(icon, new Rectangle(d.X + 10, d.Y + 10, 20, 20));
                 }
                 else
                 {
@@ -132,7 +132,7 @@ namespace BelriNor
         // protagonista con una imagen de fondo como zona clicable y el resto
         // queda en titulares compactos.
         // ---------------------------------------------------------------
-        void PaintNews22(Graphics g)
+        void PaintNews(Graphics g)
         {
             const int x = 72, y0 = 104, w = 404, h = 132;
             int y = y0;
@@ -287,7 +287,7 @@ namespace BelriNor
             if (sideTab == "ev") PaintEvents(g, x, y, w);
             else if (sideTab == "srv") PaintServer(g, x, y, w);
             else if (sideTab == "pj") PaintFollow(g, x, y, w);
-            else PaintAccounts22(g, x, y, w);
+            else PaintAccounts(g, x, y, w);
         }
 
         // Fuente de pestaña capada a la celda y reducida hasta que todas

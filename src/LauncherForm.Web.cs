@@ -22,7 +22,6 @@ namespace BelriNor
             string url = cfg.eventsUrl;
             new Thread(delegate()
             {
-                Action apply = null;
                 try
                 {
                     string json;
@@ -64,18 +63,14 @@ namespace BelriNor
                 }
                 catch
                 {
-                    if (apply == null)
+                    Ui(delegate
                     {
-                        apply = delegate
+                        if (events.Count == 0)
                         {
-                            if (events.Count == 0)
-                            {
-                                eventsErr = "No se pudieron cargar los horarios.";
-                            }
-                            nextEvents = DateTime.Now.AddMinutes(2);
-                        };
-                    }
-                    Ui(apply);
+                            eventsErr = "No se pudieron cargar los horarios.";
+                        }
+                        nextEvents = DateTime.Now.AddMinutes(2);
+                    });
                 }
             })
             {
@@ -355,8 +350,7 @@ namespace BelriNor
             foreach (BellItem it in items)
             {
                 SizeF full = g.MeasureString(it.text ?? "", fBtn, pw - 16 - 22, probe);
-                float full1 = full.Height;
-                int lines = Math.Min(6, Math.Max(1, (int)Math.Ceiling(full1 / fBtn.GetHeight(g) - 0.05)));
+                int lines = Math.Min(6, Math.Max(1, (int)Math.Ceiling(full.Height / fBtn.GetHeight(g) - 0.05)));
                 sizes.Add(Math.Max(row, 34 + Math.Min(maxBody, (int)Math.Ceiling(lines * fBtn.GetHeight(g))) + 4));
             }
             int bodyTotal = 0; foreach (int s in sizes) bodyTotal += s;
