@@ -45,7 +45,7 @@ namespace BelriNor.Tests
             return l.Get<List<Instance>>("instances")[0];
         }
 
-        // Trabajo 20: sin CalreVo y con Pro, un archivo protegido cambiado se repara antes de jugar
+        // Sin CalreVo y con Pro, un archivo protegido cambiado se repara antes de jugar
         [Fact]
         public void LaProteccionReparaAntesDeJugar()
         {
@@ -60,7 +60,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 23: el servidor de protección (sustituto) rechaza la licencia y no se juega
+        // El servidor de protección (sustituto) rechaza la licencia y no se juega
         [Fact]
         public void SinLicenciaCalreVoNoDejaJugar()
         {
@@ -76,7 +76,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 24: sesión abierta, el juego arranca, latidos con mensajes del servidor y un programa vetado lo cierra
+        // Sesión abierta, el juego arranca, latidos con mensajes del servidor y un programa vetado lo cierra
         [Fact]
         public void MientrasSeJuegaCalreVoVigila()
         {
@@ -163,7 +163,7 @@ namespace BelriNor.Tests
             Assert.Contains("(sin respuesta)", m(null, null));
         }
 
-        // Trabajo 25: el cliente de la librería contra un servidor que acepta
+        // El cliente de la librería contra un servidor que acepta
         [Fact]
         public void GuardClienteAbreLateYCierraLaSesion()
         {

@@ -14,7 +14,7 @@ namespace BelriNor.Tests
 
         private string Md5Sitio(string rel) { return Util.Md5File(sitio.Archivo("client/" + rel)); }
 
-        // Trabajo 2: una carpeta nueva se llena con los archivos de la web
+        // Una carpeta nueva se llena con los archivos de la web
         [Fact]
         public void ActualizaUnClienteNuevo()
         {
@@ -44,7 +44,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 3: «Reparar» devuelve también lo que cambió el jugador
+        // «Reparar» devuelve también lo que cambió el jugador
         [Fact]
         public void RepararRestauraLosArchivosCambiados()
         {
@@ -60,7 +60,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 11: las novedades salen tras actualizar y «Entendido» se recuerda
+        // Las novedades salen tras actualizar y «Entendido» se recuerda
         [Fact]
         public void LasNovedadesSeRecuerdanTrasEntendido()
         {

@@ -29,7 +29,7 @@ namespace BelriNor.Tests
             return l.Hilo(() => info.ContainsKey(user) ? info[user] : null);
         }
 
-        // Trabajo 17: añadir una cuenta, ver su mejor personaje, jugar con auto-login, VER y quitarla
+        // Añadir una cuenta, ver su mejor personaje, jugar con auto-login, VER y quitarla
         [Fact]
         public void CuentasAnadirJugarYQuitar()
         {

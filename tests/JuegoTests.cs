@@ -29,7 +29,7 @@ namespace BelriNor.Tests
             return File.Exists(f) ? File.ReadAllText(f) : "";
         }
 
-        // Trabajo 4: JUGAR abre Main.exe en la carpeta del cliente con los argumentos de la web; el launcher sigue abierto (minimizado)
+        // JUGAR abre Main.exe en la carpeta del cliente con los argumentos de la web; el launcher sigue abierto (minimizado)
         [Fact]
         public void JugarAbreElJuego()
         {
@@ -102,7 +102,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 9: el chip "Falta …" baja el instalador por https y no lo ejecuta si no lo firma Microsoft
+        // El chip "Falta …" baja el instalador por https y no lo ejecuta si no lo firma Microsoft
         [Fact]
         public void ElInstaladorSinFirmaDeMicrosoftNoSeEjecuta()
         {
@@ -127,7 +127,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 27: el mutex con nombre y la ventana que busca el juego
+        // El mutex con nombre y la ventana que busca el juego
         [Fact]
         public void ElCerrojoDelJuegoQuedaCreado()
         {

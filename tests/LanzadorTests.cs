@@ -16,7 +16,7 @@ namespace BelriNor.Tests
         private readonly Sitio sitio;
         public LanzadorTests(Sitio s) { sitio = s; }
 
-        // Trabajo 1: la ventana con el nombre, los colores, el fondo, el raíl, las noticias, el panel y JUGAR
+        // La ventana con el nombre, los colores, el fondo, el raíl, las noticias, el panel y JUGAR
         [Fact]
         public void ArrancaConLosDatosDeLaWeb()
         {
@@ -48,7 +48,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 6: el raíl, en el orden de cfg.rail, un enlace por nombre, y cada uno abre su URL
+        // El raíl, en el orden de cfg.rail, un enlace por nombre, y cada uno abre su URL
         [Fact]
         public void ElRailAbreLosEnlacesEnSuOrden()
         {
@@ -62,7 +62,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 7: la noticia destacada con su imagen y los titulares abren su URL
+        // La noticia destacada con su imagen y los titulares abren su URL
         [Fact]
         public void LasNoticiasAbrenSuEnlace()
         {
@@ -75,7 +75,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 8: la pestaña EVENTOS, con la cuenta atrás y los abiertos primero
+        // La pestaña EVENTOS, con la cuenta atrás y los abiertos primero
         [Fact]
         public void LosEventosCuentanAtrasYLosAbiertosVanPrimero()
         {
@@ -96,7 +96,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 10: el chip del acceso directo se ofrece una vez y se recuerda
+        // El chip del acceso directo se ofrece una vez y se recuerda
         [Fact]
         public void ElChipDelAccesoDirectoSePreguntaUnaVez()
         {
@@ -112,7 +112,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 12: el aviso de Windows, y al pulsarlo vuelve el launcher
+        // El aviso de Windows, y al pulsarlo vuelve el launcher
         [Fact]
         public void ElAvisoDeWindowsTraeElLauncher()
         {
@@ -127,7 +127,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 5: Opciones abre el diálogo y Guardar conserva los valores para la próxima vez
+        // Opciones abre el diálogo y Guardar conserva los valores para la próxima vez
         [Fact]
         public void LasOpcionesSeGuardan()
         {

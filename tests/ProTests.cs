@@ -38,7 +38,7 @@ namespace BelriNor.Tests
             finally { if (antes == null) File.Delete(f); else File.WriteAllText(f, antes); }
         }
 
-        // Trabajo 13: el servicio de licencias rechaza y el launcher queda gratuito, sin paneles Pro
+        // El servicio de licencias rechaza y el launcher queda gratuito, sin paneles Pro
         [Fact]
         public void SinLicenciaElLauncherEsGratuito()
         {
@@ -55,7 +55,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 14: avisos en vivo desde aviso.json: el más nuevo se enseña y se avisa una vez; sin aviso (404) no queda nada
+        // Avisos en vivo desde aviso.json: el más nuevo se enseña y se avisa una vez; sin aviso (404) no queda nada
         [Fact]
         public void LosAvisosEnVivoSeLeenDeLaWeb()
         {
@@ -135,7 +135,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 15: la pestaña SERVIDOR con los datos del conector; un conector viejo lo dice
+        // La pestaña SERVIDOR con los datos del conector; un conector viejo lo dice
         [Fact]
         public void ElPanelDelServidorLeeElConector()
         {
@@ -166,7 +166,7 @@ namespace BelriNor.Tests
             Hilo.Until(() => !d.Visible);
         }
 
-        // Trabajo 16: seguir personajes (el conector dice nivel y resets; 404 si no existe) y avisar al subir de nivel
+        // Seguir personajes (el conector dice nivel y resets; 404 si no existe) y avisar al subir de nivel
         [Fact]
         public void SeSiguenPersonajesYSeAvisaAlSubir()
         {
@@ -206,7 +206,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 18: votar desde la estrella del raíl abre la página y empieza la cuenta atrás
+        // Votar desde la estrella del raíl abre la página y empieza la cuenta atrás
         [Fact]
         public void VotarAbreLaPaginaYCuentaAtras()
         {
@@ -251,7 +251,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 19: la campana de un evento avisa 5 minutos antes, una vez
+        // La campana de un evento avisa 5 minutos antes, una vez
         [Fact]
         public void LaCampanaDeUnEventoAvisaAntes()
         {
@@ -274,7 +274,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 21: tras actualizar, las cifras van a statsUrl
+        // Tras actualizar, las cifras van a statsUrl
         [Fact]
         public void LasEstadisticasSeEnvian()
         {
@@ -292,7 +292,7 @@ namespace BelriNor.Tests
             }
         }
 
-        // Trabajo 22: el fondo animado (GIF), el personaje y la intro
+        // El fondo animado (GIF), el personaje y la intro
         [Fact]
         public void ElFondoAnimadoElPersonajeYLaIntro()
         {
