@@ -94,6 +94,7 @@ namespace BelriNor
             FormClosed += delegate {
                 anim.Stop();
                 foreach (Bitmap b in new Bitmap[] { bgAzul, bgVerde, bgRojo }) if (b != null) b.Dispose();
+                foreach (Font f in new Font[] { fState, fTxt, fSmall }) f.Dispose();
             };
         }
 

@@ -339,10 +339,10 @@ namespace BelriNor
             try { r = c.Iniciar(cfg.license, ver); }
             catch { return "No se pudo conectar con CalreVo.\n\nComprueba tu conexión a internet y vuelve a pulsar JUGAR."; }
             if (!r.Ok) return Guard2Motivo(r.Motivo, r.Detalle);
-            g2 = c;
             g2Desde = DateTime.Now;
             g2Parar = false;
             g2Lanzado = false;
+            g2 = c;
             esperar = r.Esperar;
             int intervalo = Math.Max(5, r.Intervalo);
             Thread t = new Thread(() => Guard2Latidos(c, intervalo)) { IsBackground = true };

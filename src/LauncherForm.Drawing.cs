@@ -177,6 +177,7 @@ public partial class LauncherForm : Form
             }
 
             g.Clip = clip;
+            clip.Dispose();
             // Marco interior fino
             using (GraphicsPath inner = Chamfer(RectangleF.Inflate(b, -4, -4), 13))
             using (Pen pn = new Pen(Color.FromArgb(online ? 90 : 40, 255, 255, 255), 1f))

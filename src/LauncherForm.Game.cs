@@ -389,9 +389,9 @@ namespace BelriNor
             {
                 if (iniHad) File.WriteAllBytes(iniPath, iniBackup);
                 else if (File.Exists(iniPath)) File.Delete(iniPath);
+                iniBackup = null;   // si falla, se reintenta en el siguiente Tick
             }
             catch { }
-            iniBackup = null;
         }
 
         // ============================================================

@@ -169,6 +169,7 @@ namespace BelriNor
                     g.FillRectangle(shade, cr);
                 }
                 g.Clip = prev;
+                prev.Dispose();
                 using (Pen pen = new Pen(Color.FromArgb(on ? 110 : 34, 255, 255, 255)))
                     g.DrawPath(pen, clip);
             }

@@ -226,6 +226,8 @@ namespace BelriNor
                 m.Items.Add(it);
             }
             m.Items.Add(new ToolStripLabel("Cuando vuelvas a poder votar, te aviso.") { ForeColor = Color.FromArgb(140, 150, 166), Font = new Font("Segoe UI", 8.5f) });
+            // Al cerrarse se libera con sus fuentes, después del clic (que llega tras el cierre).
+            m.Closed += delegate { Ui(() => { Font[] fs = { m.Font, m.Items[0].Font, m.Items[m.Items.Count - 1].Font }; m.Dispose(); foreach (Font f in fs) f.Dispose(); }); };
             Point p = PointToClient(Cursor.Position);
             m.Show(this, new Point(p.X + 20, p.Y - 10));
         }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using BelriNor;
@@ -223,6 +225,13 @@ namespace BelriNor.Tests
                     Assert.Equal(true, c.Enviar(new Dictionary<string, object> { { "op", "hb" } })["ok"]);
                 Assert.ThrowsAny<Exception>(() => new Conexion("localhost", g.Puerto, true, new string('A', 40)));
             }
+            // Conexión rechazada: cada intento cierra su socket
+            var libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port, antes = Directory.GetFiles("/proc/self/fd").Length;
+            libre.Stop();
+            for (int i = 0; i < 40; i++) Assert.ThrowsAny<Exception>(() => new Conexion("localhost", puerto));
+            Assert.True(Directory.GetFiles("/proc/self/fd").Length - antes < 10);
             Directory.Delete(dir, true);
         }
 

@@ -78,7 +78,9 @@ namespace BelriNor.Tests
                 Assert.Equal("jugador1", Util.ReadIni(ini, "Login")["User"]);
                 Instance i = l.Get<List<Instance>>("instances").Single();
                 i.p.Kill(); i.p.WaitForExit();
-                l.Call("Tick");
+                using (new FileStream(ini, FileMode.Open, FileAccess.Read, FileShare.Read))   // otro lo tiene abierto: no se puede escribir
+                    l.Call("Tick");
+                l.Call("Tick");                                                        // se reintenta con la copia guardada
                 Assert.Equal("[Login]\nUser=otro\n", File.ReadAllText(ini));
             }
         }

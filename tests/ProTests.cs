@@ -220,6 +220,7 @@ namespace BelriNor.Tests
                 ToolStripItem item = l.Hilo(() => menu.Items.Cast<ToolStripItem>().First(i => i.Text.StartsWith("TopMU")));
                 Assert.Equal(Sitio.Web + "votar/topmu", LanzadorTests.Abierto(() => Hilo.Run(() => item.PerformClick())));
                 Hilo.Run(() => menu.Close());
+                Assert.True(Hilo.Until(() => menu.IsDisposed));                        // cerrado, se libera
                 Assert.InRange((long)l.Call("VoteLeft", l.Cfg.votes[0]), 12 * 3600 - 5, 12 * 3600);
                 Assert.Equal(1, (int)l.Call("VotesReady"));
             }

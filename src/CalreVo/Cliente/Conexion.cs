@@ -32,28 +32,36 @@ namespace CalreVo.Cliente
                 try { cli.Close(); } catch { }
                 throw new IOException("sin respuesta al conectar");
             }
-            cli.EndConnect(ar);
-            cli.ReceiveTimeout = 10000;   // sin órdenes ni tráfico un rato, cae
-            cli.SendTimeout = 10000;
-            Stream stream = cli.GetStream();
-            stream.ReadTimeout = 10000;
-            stream.WriteTimeout = 10000;
-            if (tls)
+            try
             {
-                string huella = (certHuella ?? "").Replace(" ", "").ToUpperInvariant();
-                SslStream ssl = new SslStream(stream, false, delegate(object o, X509Certificate cert, X509Chain cadena, SslPolicyErrors errores)
+                cli.EndConnect(ar);
+                cli.ReceiveTimeout = 10000;   // sin órdenes ni tráfico un rato, cae
+                cli.SendTimeout = 10000;
+                Stream stream = cli.GetStream();
+                stream.ReadTimeout = 10000;
+                stream.WriteTimeout = 10000;
+                if (tls)
                 {
-                    if (errores == SslPolicyErrors.None) return true;     // CA válida (certificado público)
-                    return huella.Length > 0 && cert != null &&
-                           new X509Certificate2(cert).Thumbprint == huella; // o el del server, fijado
-                });
-                ssl.AuthenticateAsClient(host, null, SslProtocols.Tls12, true);   // y además revocación
-                ssl.ReadTimeout = 10000;
-                ssl.WriteTimeout = 10000;
-                stream = ssl;
+                    string huella = (certHuella ?? "").Replace(" ", "").ToUpperInvariant();
+                    SslStream ssl = new SslStream(stream, false, delegate(object o, X509Certificate cert, X509Chain cadena, SslPolicyErrors errores)
+                    {
+                        if (errores == SslPolicyErrors.None) return true;     // CA válida (certificado público)
+                        return huella.Length > 0 && cert != null &&
+                               new X509Certificate2(cert).Thumbprint == huella; // o el del server, fijado
+                    });
+                    ssl.AuthenticateAsClient(host, null, SslProtocols.Tls12, true);   // y además revocación
+                    ssl.ReadTimeout = 10000;
+                    ssl.WriteTimeout = 10000;
+                    stream = ssl;
+                }
+                lec = new StreamReader(stream, Encoding.UTF8);
+                esc = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
             }
-            lec = new StreamReader(stream, Encoding.UTF8);
-            esc = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
+            catch
+            {
+                try { cli.Close(); } catch { }   // rechazada o TLS fallido: no queda el socket abierto
+                throw;
+            }
         }
 
         public Dictionary<string, object> Enviar(Dictionary<string, object> msg)
